@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -57,7 +58,7 @@ namespace ReplayHotkeys.Tests
 			timer.Interval = 100;
 			timer.Tick += delegate
 			{
-				foreach (Form form in new List<Form>(EnumerateForms()))
+				foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
 				{
 					if (form.Modal && form.Visible)
 					{
@@ -69,11 +70,6 @@ namespace ReplayHotkeys.Tests
 			};
 			timer.Start();
 			return timer;
-		}
-
-		static IEnumerable<Form> EnumerateForms()
-		{
-			foreach (Form form in Application.OpenForms) { yield return form; }
 		}
 
 		static object Call(object target, Type type, string method, params object[] args)
@@ -157,7 +153,7 @@ namespace ReplayHotkeys.Tests
 			HostDouble host = new HostDouble();
 			Plugin plugin = StartPlugin(host);
 			plugin.OnClick();
-			Form form = new List<Form>(EnumerateForms()).Find(f => f is PluginForm);
+			Form form = Application.OpenForms.OfType<PluginForm>().First();
 			ListView hotkeys = (ListView)form.Controls["hotkeysLV"];
 
 			hotkeys.Items[3].Selected = true;

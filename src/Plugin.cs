@@ -113,6 +113,10 @@ namespace ReplayHotkeys
 				{
 					if (GetExitCodeProcess(hProc, out bytesRW))
 					{
+						// An address found in a process that has exited (its exit code is not
+						// STILL_ACTIVE, 259) is not valid in the next one.
+						if ((int)bytesRW != 259) { pointer = 0; }
+						CloseHandle(hProc);
 						hProc = (IntPtr)0;
 					}
 					if ((uint)hProc > 0)
@@ -236,9 +240,9 @@ namespace ReplayHotkeys
 			AddHotkeyIfExists("p7", "I");
 			AddHotkeyIfExists("p8", "O");
 			AddHotkeyIfExists("p9", "P");
-			AddHotkeyIfExists("p10", "[");
-			AddHotkeyIfExists("p11", "]");
-			AddHotkeyIfExists("p12", "\\");
+			AddHotkeyIfExists("p10", "OemOpenBrackets");
+			AddHotkeyIfExists("p11", "OemCloseBrackets");
+			AddHotkeyIfExists("p12", "OemPipe");
 			AddHotkeyIfExists("p13", "C");
 			AddHotkeyIfExists("p14", "M");
 			AddHotkeyIfExists("p15", "N");
@@ -255,7 +259,8 @@ namespace ReplayHotkeys
 			}
 			else
 			{
-				dcHotkeys[value] = def;
+				// The default is the name of a Keys value, without modifiers.
+				dcHotkeys[(int)Enum.Parse(typeof(Keys), def)] = hotkeyName;
 			}
 		}
 

@@ -262,6 +262,28 @@ namespace ReplayHotkeys.Tests
 				Xdotool("key ctrl+r");
 				Assert.True(written.Wait(5000));
 				Assert.Equal("3", written.Result);
+
+				// p0 has no stored hotkey, so its default key Q acts.
+				Xdotool("key q");
+				written = game.StandardOutput.ReadLineAsync();
+				Assert.True(written.Wait(5000));
+				Assert.Equal("0", written.Result);
+				host.LoseReplay();
+				game.Kill();
+				game.WaitForExit();
+
+				// In the next game the marker is gone before the scan, so the old address is not written.
+				game = StartGame(native + "war3", "");
+				game.StandardOutput.ReadLine();
+				IntPtr done;
+				Plugin.WriteProcessMemory(Plugin.OpenProcess(0x1F0FFF, false, (uint)game.Id), (IntPtr)0x6001010, BitConverter.GetBytes(42), 4, out done);
+				Assert.Equal("42", game.StandardOutput.ReadLine());
+				using (OnModal(f => f.Close()))
+				{
+					host.FindReplay();
+				}
+				Xdotool("key ctrl+r");
+				Assert.False(game.StandardOutput.ReadLineAsync().Wait(1000));
 				host.LoseReplay();
 			}
 			finally

@@ -29,6 +29,11 @@ intptr_t OpenProcess(uint32_t access, int inherit, uint32_t pid)
 	return alive(pid) ? pid : 0;
 }
 
+int CloseHandle(intptr_t handle)
+{
+	return handle != 0;
+}
+
 int GetExitCodeProcess(intptr_t process, intptr_t *code)
 {
 	if (process == 0) { return 0; }

@@ -276,7 +276,7 @@ namespace ReplayHotkeys.Tests
 				game = StartGame(native + "war3", "");
 				game.StandardOutput.ReadLine();
 				IntPtr done;
-				Plugin.WriteProcessMemory(Plugin.OpenProcess(0x1F0FFF, false, (uint)game.Id), (IntPtr)0x6001010, BitConverter.GetBytes(42), 4, out done);
+				Plugin.WriteProcessMemory(Plugin.OpenProcess((uint)Plugin.DesiredAccessProcess.PROCESS_ALL_ACCESS, false, (uint)game.Id), (IntPtr)0x6001010, BitConverter.GetBytes(42), 4, out done);
 				Assert.Equal("42", game.StandardOutput.ReadLine());
 				using (OnModal(f => f.Close()))
 				{

@@ -45,10 +45,7 @@ namespace ReplayHotkeys
 		[DllImport("kernel32.dll")]
 		static extern uint VirtualQueryEx(IntPtr hProcess, IntPtr lpAddress, out MEMORY_BASIC_INFORMATION lpBuffer, IntPtr dwLength);
 
-		/// <summary>
-		/// Same value as DesiredAccessProcess.PROCESS_ALL_ACCESS.
-		/// </summary>
-		const UInt32 dwAllAccess = 0x001F0FFF;
+		const UInt32 dwAllAccess = (uint)DesiredAccessProcess.PROCESS_ALL_ACCESS;
 		public string ProcessName = "war3";
 		private PluginForm form;
 		private IReplaySeekerCore core;

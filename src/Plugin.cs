@@ -114,9 +114,9 @@ namespace ReplayHotkeys
 						// STILL_ACTIVE, 259) is not valid in the next one.
 						if ((int)bytesRW != 259) { pointer = 0; }
 						CloseHandle(hProc);
-						hProc = (IntPtr)0;
+						hProc = IntPtr.Zero;
 					}
-					if ((uint)hProc > 0)
+					if (hProc != IntPtr.Zero)
 					{
 						return;
 					}

@@ -126,13 +126,11 @@ namespace ReplayHotkeys
 					// when the next region base passes that limit.
 					uint i = 0x4000000;
 					uint j = 0;
-					uint k = 0;
-					uint l = 1987654321;
-					byte[] m = new byte[4];
+					uint marker = 1987654321;
 					// BitConverter gives the bytes in the machine's order, which is little-endian
 					// on x86. The comparison below matches the marker as it is stored in the
 					// target's memory.
-					m = BitConverter.GetBytes(l);
+					byte[] markerBytes = BitConverter.GetBytes(marker);
 
 					bAddr = (IntPtr)i;
 					MEMORY_BASIC_INFORMATION mbi = new MEMORY_BASIC_INFORMATION();
@@ -151,7 +149,7 @@ namespace ReplayHotkeys
 								{
 									// j + 3 goes at most to 0x1002. That index stays inside Buff
 									// because Buff holds 0x2000001 bytes.
-									if (Buff[j] == m[0] && Buff[j + 1] == m[1] && Buff[j + 2] == m[2] && Buff[j + 3] == m[3])
+									if (Buff[j] == markerBytes[0] && Buff[j + 1] == markerBytes[1] && Buff[j + 2] == markerBytes[2] && Buff[j + 3] == markerBytes[3])
 									{
 										// The address is the region base plus the page offset plus
 										// the byte offset. For example, 0x4000000 + 0x2000 + 0x10
@@ -160,7 +158,6 @@ namespace ReplayHotkeys
 										MessageBox.Show("Var found at " + pointer);
 										return;
 									}
-									k++;
 								}
 							}
 						}

@@ -102,7 +102,7 @@ namespace ReplayHotkeys
 		/// process exists. active is set before the scan, so a failed search is not repeated until
 		/// Disable or ReplayNotFound clears it.
 		/// </summary>
-		private void Core_FindVar()
+		private void FindVar()
 		{
 			if (enabled && !active)
 			{
@@ -271,7 +271,7 @@ namespace ReplayHotkeys
 				kbHook = new KeyboardHook();
 				kbHook.KeyDown += new KeyEventHandler(this.kbHook_KeyDown);
 			}
-			Core_FindVar();
+			FindVar();
 		}
 
 		private void Disable()
@@ -291,7 +291,7 @@ namespace ReplayHotkeys
 
 			// Called before writing so that the first hotkey after enabling can locate the
 			// address. It returns at once when active is already set.
-			Core_FindVar();
+			FindVar();
 			
 			// Each case writes its player number as 4 bytes at pointer.
 			switch (action as string)
